@@ -16,6 +16,13 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Dorvadex {
+internal enum AsrRecognizeStatus {
+    Recognized,
+    NoMatch,
+    LanguageUnavailable,
+    EngineUnavailable
+}
+
 internal static class LocalAsrEngine {
     private const int MaxCandidates = 300;
     private const int MaxPhraseLength = 40;

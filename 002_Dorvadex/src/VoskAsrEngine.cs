@@ -14,6 +14,12 @@ using System.Text;
 using System.Web.Script.Serialization;
 
 namespace Dorvadex {
+internal enum VoskAsrStatus {
+    Recognized,
+    NoMatch,
+    Unavailable
+}
+
 // P/Invoke 通过 libvosk.dll (vosk-api C binding) 做语音识别。
 //
 // 模型路径：服务运行目录下 asr/<模型名>，例如 asr/model-cn、asr/model-en。
