@@ -16,7 +16,6 @@ namespace DorvadexDesktop
                 "DorvadexDesktop",
                 "WebView2");
             Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainWindow(targetUrl, profilePath));
         }
     }
