@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -162,6 +164,7 @@ namespace Dorvadex.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, Post("api/password", "{\"oldPassword\":\"wrong\",\"newPassword\":\"x\"}").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, client.GetAsync("api/tts?text=").Result.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("missing.js").Result.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("api/missing").Result.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, client.GetAsync("..%2f" + Path.GetFileName(options.DataRoot) + "%2foutside.txt").Result.StatusCode);
 
             // The declared length alone is over the cap, so the answer comes before any body is sent.
@@ -172,6 +175,10 @@ namespace Dorvadex.Tests
                 stream.Write(request, 0, request.Length);
                 Assert.StartsWith("HTTP/1.1 413", new StreamReader(stream).ReadLine());
             }
+
+            Dictionary<string, UserSession> sessions = (Dictionary<string, UserSession>)typeof(DorvadexWebServer).GetField("sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+            sessions.Values.Single().LastSeenUtc = DateTime.UtcNow.AddHours(-12.1);
+            Assert.Equal(HttpStatusCode.Unauthorized, client.GetAsync("api/session").Result.StatusCode);
         }
     }
 }
