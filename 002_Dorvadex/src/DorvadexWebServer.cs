@@ -249,11 +249,7 @@ namespace Dorvadex
             string text;
             double confidence;
             AsrRecognizeStatus status = LocalAsrEngine.Recognize(Convert.FromBase64String(GetString(body, "audio")), candidates, GetString(body, "lang"), out text, out confidence);
-            Dictionary<string, object> answer = new Dictionary<string, object>();
-            answer["status"] = status.ToString();
-            answer["text"] = text;
-            answer["confidence"] = confidence;
-            WriteJson(context, 200, answer);
+            WriteJson(context, 200, AsrAnswer(status, text, confidence));
         }
 
         private void Recite(HttpListenerContext context)
@@ -263,12 +259,18 @@ namespace Dorvadex
             double confidence;
             string engine;
             AsrRecognizeStatus status = LocalAsrEngine.RecognizeDictation(Convert.FromBase64String(GetString(body, "audio")), GetString(body, "lang"), GetString(body, "hint"), out text, out confidence, out engine);
+            Dictionary<string, object> answer = AsrAnswer(status, text, confidence);
+            answer["engine"] = engine;
+            WriteJson(context, 200, answer);
+        }
+
+        private static Dictionary<string, object> AsrAnswer(AsrRecognizeStatus status, string text, double confidence)
+        {
             Dictionary<string, object> answer = new Dictionary<string, object>();
             answer["status"] = status.ToString();
             answer["text"] = text;
             answer["confidence"] = confidence;
-            answer["engine"] = engine;
-            WriteJson(context, 200, answer);
+            return answer;
         }
 
         private void RecognizeImage(HttpListenerContext context)

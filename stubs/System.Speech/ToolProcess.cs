@@ -4,7 +4,6 @@
  * output. A program that is not installed throws, as the real engine fails when it is missing.
  */
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;

@@ -47,8 +47,9 @@ namespace Dorvadex.Tests
         }
 
         /// <summary>
-        /// One program start serves the whole test, since Mono may lose the end of a second
-        /// message loop in the same process.
+        /// The program starts once, on a background thread: after a message box Mono's WinForms may
+        /// miss the end of its message loop, so the test checks that the window is gone, not that
+        /// the thread ended.
         /// </summary>
         [Fact]
         public void ShowsThePageOrAnErrorAndHandlesTheWindowButtons()
@@ -63,6 +64,7 @@ namespace Dorvadex.Tests
             {
                 server.Start();
                 Thread uiThread = new Thread(delegate() { TestSupport.CallPrivate(typeof(DorvadexDesktop.Program), "Main", (object)new string[] { "http://127.0.0.1:" + options.Port + "/" }); });
+                uiThread.IsBackground = true;
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
                 Form window = WaitFor(delegate { return Application.OpenForms.OfType<MainWindow>().FirstOrDefault(delegate(MainWindow candidate) { return candidate.IsHandleCreated; }); });
@@ -78,6 +80,7 @@ namespace Dorvadex.Tests
                 Form errorBox = WaitFor(delegate { return Application.OpenForms.Cast<Form>().FirstOrDefault(delegate(Form form) { return !(form is MainWindow) && form.Visible; }); });
                 Assert.Equal("检查练考", OnUi(errorBox, delegate { return errorBox.Text; }));
                 errorBox.Invoke((MethodInvoker)delegate { errorBox.Controls.OfType<Button>().First().PerformClick(); });
+                WaitFor(delegate { return Application.OpenForms.Cast<Form>().Contains(errorBox) ? null : errorBox; });
                 failing.Invoke((MethodInvoker)failing.Close);
 
                 Func<string> state = delegate
@@ -100,7 +103,7 @@ namespace Dorvadex.Tests
                 // Minimizing is not checked: with no window manager under Xvfb, Mono reports a
                 // minimized window as normal.
                 window.Invoke((MethodInvoker)delegate { ((Button)find("关闭")).PerformClick(); });
-                Assert.True(uiThread.Join(15000));
+                Assert.True(window.IsDisposed);
             }
         }
 

@@ -6,8 +6,8 @@ using System.Net.Sockets;
 using System.Reflection;
 using Xunit;
 
-// The engines and the desktop's windows share state within the process, so the tests run one at a
-// time.
+// The engines keep process-wide state and Mono's WinForms is timing-sensitive, so the tests run one
+// at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Dorvadex.Tests
