@@ -199,7 +199,7 @@ namespace Dorvadex
             lock (sessions)
             {
                 // Idle sessions are dropped here, so sessions that are never used again do not pile up.
-                foreach (string idle in sessions.Keys.Where(delegate(string key) { return DateTime.UtcNow - sessions[key].LastSeenUtc > SessionIdleLimit; }).ToList())
+                foreach (string idle in sessions.Keys.Where(delegate(string key) { return IsIdle(sessions[key]); }).ToList())
                 {
                     sessions.Remove(idle);
                 }
@@ -341,7 +341,7 @@ namespace Dorvadex
                 {
                     return null;
                 }
-                if (DateTime.UtcNow - session.LastSeenUtc > SessionIdleLimit)
+                if (IsIdle(session))
                 {
                     sessions.Remove(cookie.Value);
                     return null;
@@ -349,6 +349,11 @@ namespace Dorvadex
                 session.LastSeenUtc = DateTime.UtcNow;
                 return session;
             }
+        }
+
+        private static bool IsIdle(UserSession session)
+        {
+            return DateTime.UtcNow - session.LastSeenUtc > SessionIdleLimit;
         }
 
         private static Dictionary<string, object> SessionJson(UserSession session)
@@ -366,10 +371,14 @@ namespace Dorvadex
             return json;
         }
 
+        private string AccountsFile
+        {
+            get { return Path.Combine(options.DataRoot, "accounts.json"); }
+        }
+
         private void LoadAccounts()
         {
-            string file = Path.Combine(options.DataRoot, "accounts.json");
-            accounts = File.Exists(file) ? CreateSerializer().Deserialize<AccountStore>(File.ReadAllText(file, Encoding.UTF8)) : null;
+            accounts = File.Exists(AccountsFile) ? CreateSerializer().Deserialize<AccountStore>(File.ReadAllText(AccountsFile, Encoding.UTF8)) : null;
             if (accounts == null || accounts.Accounts == null || accounts.Accounts.Count == 0)
             {
                 AccountRecord admin = new AccountRecord();
@@ -389,7 +398,7 @@ namespace Dorvadex
         private void SaveAccounts()
         {
             Directory.CreateDirectory(options.DataRoot);
-            File.WriteAllText(Path.Combine(options.DataRoot, "accounts.json"), CreateSerializer().Serialize(accounts), new UTF8Encoding(false));
+            File.WriteAllText(AccountsFile, CreateSerializer().Serialize(accounts), new UTF8Encoding(false));
         }
 
         private static void SetPassword(AccountRecord account, string password)
