@@ -51,8 +51,9 @@ namespace Dorvadex.Tests
             // Ctrl+C reaches the server the way it does in a terminal: through a pseudo-terminal
             // that script(1) gives it, with a terminal type (Mono ignores Ctrl+C when TERM is dumb).
             // The shell that script starts (dash when SHELL is unset) would die of the Ctrl+C
-            // itself, so it is replaced by the server with exec.
-            using (Process server = Launch("script", "-qec \"exec env TERM=xterm mono Dorvadex.exe --console --port " + port + " --host 127.0.0.1 --data " + data + "\" /dev/null"))
+            // itself, so it is replaced by the server with exec. SIGINT is handled as in a terminal
+            // even where the test runner inherited it blocked or ignored.
+            using (Process server = Launch("script", "-qec \"exec env --default-signal=INT TERM=xterm mono Dorvadex.exe --console --port " + port + " --host 127.0.0.1 --data " + data + "\" /dev/null"))
             {
                 Assert.EndsWith("Dorvadex server is running at http://127.0.0.1:" + port + "/", server.StandardOutput.ReadLine().Trim());
                 Assert.Equal("Data directory: " + data, server.StandardOutput.ReadLine().Trim());
