@@ -316,6 +316,14 @@ namespace DorvadexDesktop
         // 客户端在沙箱外下载安装包，完成后回发 {"type":"update-status",...}
         private void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs args)
         {
+            // 只接受与 targetUrl 同源的应用页面发来的消息，其他来源的页面不能触发下载
+            Uri source;
+            if (!Uri.TryCreate(args.Source, UriKind.Absolute, out source) ||
+                Uri.Compare(source, new Uri(targetUrl), UriComponents.SchemeAndServer,
+                    UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+            {
+                return;
+            }
             string json;
             try
             {

@@ -318,9 +318,10 @@ internal static class LocalAsrEngine {
             string chunkId = Encoding.ASCII.GetString(wavBytes, pos, 4);
             int chunkSize = BitConverter.ToInt32(wavBytes, pos + 4);
             if (chunkId == "data") {
-                // The declared size is clipped to the bytes actually present, so a header that
-                // claims more than the file holds still yields the samples that exist.
-                int length = Math.Min(chunkSize, wavBytes.Length - pos - 8);
+                // The declared size is read unsigned and clipped to the bytes actually present, so
+                // a header that claims more than the file holds (a streamed WAV's 0xFFFFFFFF among
+                // them) still yields the samples that exist.
+                int length = (int)Math.Min((uint)chunkSize, (uint)(wavBytes.Length - pos - 8));
                 if (length <= 0) {
                     return null;
                 }

@@ -22,6 +22,7 @@ internal static class LocalOcrEngine {
         lock (Sync) {
             languageTag = "";
             InMemoryRandomAccessStream ras = new InMemoryRandomAccessStream();
+            SoftwareBitmap bitmap = null;
             try {
                 using (DataWriter writer = new DataWriter(ras)) {
                     writer.WriteBytes(imageBytes);
@@ -37,7 +38,7 @@ internal static class LocalOcrEngine {
                 BitmapDecoder decoder = Wait(BitmapDecoder.CreateAsync(ras));
                 // The image is decoded to Bgra8 with EXIF orientation applied, so rotated photos
                 // are upright before recognition.
-                SoftwareBitmap bitmap = Wait(decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, new BitmapTransform(), ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage));
+                bitmap = Wait(decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, new BitmapTransform(), ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage));
                 OcrEngine engine = CreateEngine();
                 if (engine == null) {
                     // Reached only when neither a Chinese engine nor a profile-language engine
@@ -51,6 +52,9 @@ internal static class LocalOcrEngine {
                     .Where(text => text.Length > 0)
                     .ToArray();
             } finally {
+                if (bitmap != null) {
+                    bitmap.Dispose();
+                }
                 try {
                     ras.Dispose();
                 } catch {

@@ -1,9 +1,10 @@
 /*
  * Stand-in for the WebView2 core types (Microsoft.Web.WebView2.Core). There is no page engine:
  * Navigate fetches the address over HTTP and raises NavigationCompleted, each line on standard
- * input is a message from the page, and a message to the page is written to standard output as
- * one line. The permission, new-window, window-close and process-failure events exist but are
- * never raised. Only the members that MainWindow uses are here.
+ * input is a message from the page last navigated to (its Source), and a message to the page is
+ * written to standard output as one line. The permission, new-window, window-close and
+ * process-failure events exist but are never raised. Only the members that MainWindow uses are
+ * here.
  */
 using System;
 using System.IO;
@@ -39,6 +40,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         private readonly WinForms.WebView2 view;
+        private string pageUri;
 
         internal CoreWebView2(WinForms.WebView2 view)
         {
@@ -63,6 +65,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
+            pageUri = uri;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 bool success = false;
@@ -111,7 +114,7 @@ namespace Microsoft.Web.WebView2.Core
                     EventHandler<CoreWebView2WebMessageReceivedEventArgs> handler = WebMessageReceived;
                     if (handler != null)
                     {
-                        handler(this, new CoreWebView2WebMessageReceivedEventArgs(message));
+                        handler(this, new CoreWebView2WebMessageReceivedEventArgs(message, pageUri));
                     }
                 });
             }
@@ -142,12 +145,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        internal CoreWebView2WebMessageReceivedEventArgs(string webMessageAsJson)
+        internal CoreWebView2WebMessageReceivedEventArgs(string webMessageAsJson, string source)
         {
             WebMessageAsJson = webMessageAsJson;
+            Source = source;
         }
 
         public string WebMessageAsJson { get; private set; }
+        public string Source { get; private set; }
     }
 
     public enum CoreWebView2PermissionKind

@@ -31,12 +31,16 @@ public enum ColorManagementMode {
 public sealed class BitmapTransform {
 }
 
-public sealed class SoftwareBitmap {
+public sealed class SoftwareBitmap : IDisposable {
     internal SoftwareBitmap(Bitmap image) {
         Image = image;
     }
 
     internal Bitmap Image { get; private set; }
+
+    public void Dispose() {
+        Image.Dispose();
+    }
 }
 
 public sealed class BitmapDecoder {

@@ -114,11 +114,16 @@ namespace Dorvadex.Tests
             HttpListener files = new HttpListener();
             files.Prefixes.Add("http://127.0.0.1:" + port + "/");
             files.Start();
+            List<string> requested = new List<string>();
             ThreadPool.QueueUserWorkItem(delegate
             {
                 while (files.IsListening)
                 {
                     HttpListenerContext context = files.GetContext();
+                    lock (requested)
+                    {
+                        requested.Add(context.Request.Url.AbsolutePath);
+                    }
                     byte[] body = new byte[200000];
                     new Random().NextBytes(body);
                     body[0] = (byte)(context.Request.Url.AbsolutePath == "/setup.exe" ? 'M' : 'X');
@@ -129,6 +134,13 @@ namespace Dorvadex.Tests
                 }
             });
             string name = "dorvadex-update-" + Guid.NewGuid().ToString("N");
+
+            // A page from another origin than the window's address asks for an update: it is ignored.
+            using (MainWindow window = new MainWindow("http://127.0.0.1:" + port + "/", TestSupport.TempFolder()))
+            {
+                object foreign = Activator.CreateInstance(typeof(Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { "{\"type\":\"update-package\",\"url\":\"http://127.0.0.1:" + port + "/foreign.exe\"}", "http://localhost:" + port + "/" }, null);
+                typeof(MainWindow).GetMethod("OnWebMessageReceived", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { null, foreign });
+            }
             ProcessStartInfo startInfo = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DorvadexDesktop.exe") + " http://127.0.0.1:" + port + "/");
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = true;
@@ -155,6 +167,10 @@ namespace Dorvadex.Tests
                     List<string> statuses = readUntil("launched-uac");
                     Assert.StartsWith("{\"type\":\"update-status\",\"status\":\"progress\",\"percent\":", statuses[0]);
                     Assert.Equal("MZ", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(Path.GetTempPath(), name + ".exe")), 0, 2));
+                    lock (requested)
+                    {
+                        Assert.DoesNotContain("/foreign.exe", requested);
+                    }
                 }
                 finally
                 {
