@@ -32,8 +32,7 @@ namespace Dorvadex
             using (var stopped = new ManualResetEvent(false))
             using (var server = new DorvadexWebServer(options))
             {
-                ConsoleCancelEventHandler handler = null;
-                handler = delegate(object sender, ConsoleCancelEventArgs eventArgs)
+                ConsoleCancelEventHandler handler = delegate(object sender, ConsoleCancelEventArgs eventArgs)
                 {
                     // Cancelling the default termination keeps the process alive. Without it,
                     // Ctrl+C would end the process before Stop and the using blocks run.

@@ -85,7 +85,7 @@ internal static class VoskAsrEngine {
                 break;
             }
         }
-            return Encoding.UTF8.GetString(bytes.ToArray());
+        return Encoding.UTF8.GetString(bytes.ToArray());
     }
 
 

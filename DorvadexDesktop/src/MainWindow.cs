@@ -512,11 +512,10 @@ namespace DorvadexDesktop
                     }, null, 60000, Timeout.Infinite);
                     return;
                 }
-                string runPath = destination;
                 PostUpdateStatus("launched-uac", null, null);
                 try
                 {
-                    Process.Start(new ProcessStartInfo(runPath)
+                    Process.Start(new ProcessStartInfo(destination)
                     {
                         UseShellExecute = true,
                         Arguments = "/S"
